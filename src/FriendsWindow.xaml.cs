@@ -111,7 +111,7 @@ public partial class FriendsWindow : Window
         AddFriendButton.Content = "Enviando...";
         try
         {
-            await _dbService.SendFriendRequestAsync(_userId, _searchResult.Uid, _userName, _userEmail);
+            await _dbService.SendFriendRequestAsync(_userId, _searchResult.Uid, _userName, _userEmail, _searchResult.Name, _searchResult.Email);
             // The button stays disabled after a successful send; only a new search or a failure
             // enables it again.
             AddFriendButton.Content = "Solicitação enviada!";

@@ -12,7 +12,7 @@ namespace OneClip.Services;
 
 public class FirebaseDatabaseService
 {
-    private const string DatabaseUrl = "https://clipsync-store.example";
+    private static readonly string DatabaseUrl = Environment.GetEnvironmentVariable("ONECLIP_DATABASE_URL") ?? "https://clipsync-store.example";
     private static readonly HttpClient _client = new();
     private readonly string _authToken;
 
@@ -381,13 +381,13 @@ public class FirebaseDatabaseService
         return pending;
     }
 
-    public async Task SendFriendRequestAsync(string userId, string friendUid, string myName, string myEmail)
+    public async Task SendFriendRequestAsync(string userId, string friendUid, string myName, string myEmail, string friendName, string friendEmail)
     {
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
-        // My record of the friend — I'm the requester
+        // My record of the friend — I'm the requester, with the friend's info
         var myUrl = $"{DatabaseUrl}/users/{userId}/friends/{friendUid}.json?auth={_authToken}";
-        var myData = new { status = "requested", since = now, name = myName, email = myEmail };
+        var myData = new { status = "requested", since = now, name = friendName, email = friendEmail };
         await _client.PutAsync(myUrl, new StringContent(JsonConvert.SerializeObject(myData), Encoding.UTF8, "application/json"));
 
         // Their record of me — they're the recipient with my info as requester
