@@ -75,6 +75,8 @@ public partial class FriendsWindow : Window
         try
         {
             var user = await _dbService.FindUserByEmailAsync(email);
+            // An edit during the lookup already dropped the result; this one is for the old text.
+            if (SearchBox.Text.Trim() != email) return;
             if (user == null)
             {
                 SearchResultText.Text = "Usuário não encontrado.";

@@ -455,19 +455,11 @@ public class FirebaseDatabaseService
 
         var encryptedOk = false;
 
-        // Obtiene la clave publica del amigo, si la tiene
-        string? pubKeyContent = null;
-        try
-        {
-            var pubKeyUrl = $"{DatabaseUrl}/users/{friendUid}/crypto/publicKey.json?auth={_authToken}";
-            var pubKeyResp = await _client.GetAsync(pubKeyUrl);
-            if (pubKeyResp.IsSuccessStatusCode)
-                pubKeyContent = await pubKeyResp.Content.ReadAsStringAsync();
-        }
-        catch
-        {
-            // Silencioso: sin clave disponible se envia en claro
-        }
+        // Obtiene la clave publica del amigo, si la tiene; si la consulta falla, el error sube y no se envia
+        var pubKeyUrl = $"{DatabaseUrl}/users/{friendUid}/crypto/publicKey.json?auth={_authToken}";
+        var pubKeyResp = await _client.GetAsync(pubKeyUrl);
+        pubKeyResp.EnsureSuccessStatusCode();
+        var pubKeyContent = await pubKeyResp.Content.ReadAsStringAsync();
 
         // Si el amigo publico una clave, el mensaje se cifra o no se envia
         if (pubKeyContent != "null" && !string.IsNullOrEmpty(pubKeyContent))
