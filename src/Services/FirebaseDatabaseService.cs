@@ -86,7 +86,7 @@ public class FirebaseDatabaseService
         }
         finally
         {
-            client?.Dispose();
+            client.Dispose();
         }
     }
 
@@ -114,7 +114,7 @@ public class FirebaseDatabaseService
         }
         finally
         {
-            client?.Dispose();
+            client.Dispose();
         }
     }
 
@@ -128,7 +128,7 @@ public class FirebaseDatabaseService
         }
         finally
         {
-            client?.Dispose();
+            client.Dispose();
         }
     }
 
@@ -143,7 +143,7 @@ public class FirebaseDatabaseService
         }
         finally
         {
-            client?.Dispose();
+            client.Dispose();
         }
     }
 
@@ -158,7 +158,7 @@ public class FirebaseDatabaseService
         }
         finally
         {
-            client?.Dispose();
+            client.Dispose();
         }
     }
 
@@ -172,7 +172,7 @@ public class FirebaseDatabaseService
         }
         finally
         {
-            client?.Dispose();
+            client.Dispose();
         }
     }
 
@@ -210,7 +210,7 @@ public class FirebaseDatabaseService
         }
         finally
         {
-            client?.Dispose();
+            client.Dispose();
         }
     }
 
@@ -233,7 +233,7 @@ public class FirebaseDatabaseService
         }
         finally
         {
-            client?.Dispose();
+            client.Dispose();
         }
     }
 
@@ -254,7 +254,7 @@ public class FirebaseDatabaseService
         }
         finally
         {
-            client?.Dispose();
+            client.Dispose();
         }
     }
 
@@ -288,7 +288,7 @@ public class FirebaseDatabaseService
         }
         finally
         {
-            client?.Dispose();
+            client.Dispose();
         }
     }
 
