@@ -61,11 +61,10 @@ public class FirebaseDatabaseService
 
             foreach (var prop in json.Properties())
             {
-                var id = prop.Name;
                 var item = JsonConvert.DeserializeObject<ClipboardItem>(prop.Value.ToString());
                 if (item != null)
                 {
-                    item.Id = id;
+                    item.Id = prop.Name;
                     // Desencripta el contenido si es cifrado.
                     // Si falla, lo deja cifrado y sigue.
                     if (item.Encrypted)
@@ -275,11 +274,10 @@ public class FirebaseDatabaseService
 
             foreach (var prop in json.Properties())
             {
-                var id = prop.Name;
                 var dev = JsonConvert.DeserializeObject<DeviceInfo>(prop.Value.ToString());
                 if (dev != null)
                 {
-                    dev.Id = id;
+                    dev.Id = prop.Name;
                     devices.Add(dev);
                 }
             }
@@ -440,8 +438,8 @@ public class FirebaseDatabaseService
 
     public async Task SendToFriendInboxAsync(string friendUid, string fromUid, string fromName, string content)
     {
-        var inboxItem = Guid.NewGuid().ToString();
-        var url = $"{DatabaseUrl}/users/{friendUid}/inbox/{inboxItem}.json?auth={_authToken}";
+        var inboxItemId = Guid.NewGuid().ToString();
+        var url = $"{DatabaseUrl}/users/{friendUid}/inbox/{inboxItemId}.json?auth={_authToken}";
 
         var item = new Dictionary<string, object?>
         {
