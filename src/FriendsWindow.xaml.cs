@@ -51,7 +51,7 @@ public partial class FriendsWindow : Window
     /// Any edit to the box drops the current result, so the add button can never send a request to
     /// a user whose email no longer matches the typed text.
     /// </summary>
-    private async void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
+    private void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
     {
         SearchResultPanel.Visibility = Visibility.Collapsed;
         SearchResultText.Visibility = Visibility.Collapsed;
